@@ -1,0 +1,3 @@
+namespace SelleLix.PluginCore;
+
+public enum AppEnvironment { Production, Staging, Local, Dev }

@@ -1,0 +1,5 @@
+namespace SelleLix.PluginCore.Roslyn;
+
+public enum FileAccessKind { Read, Write, Delete }
+
+public enum FileAccessDecision { Deny, AllowOnce, AllowFolderForRun }

@@ -1,0 +1,10 @@
+namespace SelleLix.PluginCore.Roslyn;
+
+public enum HostMemberKind
+{
+    Write,
+
+    HostOperation,
+
+    Refused,
+}
