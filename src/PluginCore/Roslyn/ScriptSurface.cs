@@ -1,11 +1,5 @@
 using System;
 
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Windows;
-
 namespace SelleLix.PluginCore.Roslyn
 {
   /// <summary>
