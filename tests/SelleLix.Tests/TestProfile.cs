@@ -14,7 +14,8 @@ internal static class TestProfile
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
+        // .NET answers "" for %APPDATA% while XDG_CONFIG_HOME does not exist.
+        Directory.CreateDirectory(Path.Combine(Root, ".config"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
     }
