@@ -28,7 +28,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal Document(string name)
         {
             Name = name;
-            Database = new Database(name);
+            Database = new Database();
             Editor = new Editor(this);
         }
 
@@ -87,8 +87,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public event DocumentCollectionEventHandler? DocumentActivated;
         public event DocumentCollectionEventHandler? DocumentToBeDestroyed;
 
-        public int Count => _docs.Count;
-
         public Document? MdiActiveDocument
         {
             get => _active;
@@ -101,7 +99,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             }
         }
 
-        /// <summary>A new drawing (AutoCAD's default drawing; the template is not read), brought to the front.</summary>
+        /// <summary>A new drawing named Drawing&lt;n&gt;.dwg (AutoCAD's default drawing; the template is not read), brought to the front.</summary>
         public Document Add(string templateFileName)
         {
             var doc = new Document($"Drawing{++_created}.dwg");
@@ -134,7 +132,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             var db = document.Database;
             var view = document.Editor.View();
-            var space = (BlockTableRecord)db.Find(db.CurrentSpaceId.H)!;
+            var space = (BlockTableRecord)db.Find(db.CurrentLayoutObject.BlockTableRecordId.H)!;
             var bmp = new Bitmap((int)width, (int)height);
             using var g = Graphics.FromImage(bmp);
             g.Clear(Color.White);

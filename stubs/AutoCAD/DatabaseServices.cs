@@ -31,7 +31,6 @@ public readonly struct ObjectId : IEquatable<ObjectId>
     /// <summary>Erased, or rolled back out of the drawing.</summary>
     public bool IsErased => Db?.Find(H)?.IsErased ?? !IsNull;
     public Handle Handle => new(H);
-    public Database? Database => Db;
     public RXClass? ObjectClass => Db?.Find(H)?.Class;
 
     public bool Equals(ObjectId other) => Db == other.Db && H == other.H;
@@ -45,11 +44,8 @@ public readonly struct ObjectId : IEquatable<ObjectId>
 public class ObjectIdCollection : IEnumerable
 {
     private readonly List<ObjectId> _ids = new();
-    public ObjectIdCollection() { }
     public ObjectIdCollection(IEnumerable<ObjectId> ids) { _ids.AddRange(ids); }
     public int Count => _ids.Count;
-    public ObjectId this[int index] => _ids[index];
-    public void Add(ObjectId id) => _ids.Add(id);
     public IEnumerator GetEnumerator() => _ids.GetEnumerator();
 }
 
@@ -81,15 +77,14 @@ public sealed class Database
     private long _lastHandle;
 
     /// <summary>AutoCAD's default new drawing: model space, layouts Layout1 and Layout2, layer 0.</summary>
-    internal Database(string fileName)
+    internal Database()
     {
-        Filename = fileName;
         TransactionManager = new TransactionManager(this);
         var nod = new DBDictionary();
-        NamedObjectsDictionaryId = Add(nod, ObjectId.Null);
-        BlockTableId = Add(new BlockTable(), ObjectId.Null);
-        LayerTableId = Add(new LayerTable(), ObjectId.Null);
-        ViewTableId = Add(new ViewTable(), ObjectId.Null);
+        NamedObjectsDictionaryId = Add(nod);
+        BlockTableId = Add(new BlockTable());
+        LayerTableId = Add(new LayerTable());
+        ViewTableId = Add(new ViewTable());
         LayoutDictionaryId = nod.SetAt("ACAD_LAYOUT", new DBDictionary());
         PlotSettingsDictionaryId = nod.SetAt("ACAD_PLOTSETTINGS", new DBDictionary());
         ((LayerTable)Find(LayerTableId.H)!).Add(new LayerTableRecord { Name = "0" });
@@ -108,11 +103,7 @@ public sealed class Database
     public IntPtr UnmanagedObject { get; } = new(Interlocked.Increment(ref _lastPointer));
     /// <summary>The drawing's identity, made once when the drawing is created.</summary>
     public string FingerprintGuid { get; } = Guid.NewGuid().ToString("B").ToUpperInvariant();
-    public string Filename { get; }
     public UnitsValue Insunits { get; set; } = UnitsValue.Millimeters;
-    /// <summary>The space block of the current layout.</summary>
-    public ObjectId CurrentSpaceId => CurrentLayoutObject.BlockTableRecordId;
-
     public bool TryGetObjectId(Handle handle, out ObjectId id)
     {
         id = _objects.ContainsKey(handle.Value) ? new ObjectId(this, handle.Value) : ObjectId.Null;
@@ -130,12 +121,11 @@ public sealed class Database
     internal DBObject? Find(long handle) => _objects.TryGetValue(handle, out var o) ? o : null;
 
     /// <summary>Puts a new object into the drawing; the running transaction takes it back if it aborts.</summary>
-    internal ObjectId Add(DBObject o, ObjectId owner)
+    internal ObjectId Add(DBObject o)
     {
         if (o.Db != null) throw new InvalidOperationException("eAlreadyInDb: the object is already in a drawing.");
         o.Db = this;
         o.H = ++_lastHandle;
-        o.OwnerId = owner;
         _objects[o.H] = o;
         TransactionManager.Top?.Created(o);
         return o.ObjectId;
@@ -260,7 +250,6 @@ public class DBObject : IDisposable
 
     public Database? Database => Db;
     public ObjectId ObjectId => Db is null ? ObjectId.Null : new ObjectId(Db, H);
-    public ObjectId OwnerId { get; internal set; }
     public Handle Handle => new(H);
     public bool IsErased => Erased;
 
@@ -312,11 +301,11 @@ public class Entity : DBObject
 
 public class Line : Entity
 {
-    private Point3d _start, _end;
+    private readonly Point3d _start, _end;
     public Line() : base("AcDbLine", "LINE") { }
     public Line(Point3d start, Point3d end) : this() { _start = start; _end = end; }
-    public Point3d StartPoint { get => _start; set { Changing(); _start = value; } }
-    public Point3d EndPoint { get => _end; set { Changing(); _end = value; } }
+    public Point3d StartPoint => _start;
+    public Point3d EndPoint => _end;
 
     public override Extents3d GeometricExtents => new(
         new Point3d(Math.Min(_start.X, _end.X), Math.Min(_start.Y, _end.Y), Math.Min(_start.Z, _end.Z)),
@@ -325,12 +314,16 @@ public class Line : Entity
 
 public class Circle : Entity
 {
-    private Point3d _center;
-    private double _radius;
-    public Circle() : base("AcDbCircle", "CIRCLE") { }
-    public Circle(Point3d center, Vector3d normal, double radius) : this() { _center = center; _radius = radius; Normal = normal; }
-    public Point3d Center { get => _center; set { Changing(); _center = value; } }
-    public double Radius { get => _radius; set { Changing(); _radius = value; } }
+    private readonly Point3d _center;
+    private readonly double _radius;
+    public Circle(Point3d center, Vector3d normal, double radius) : base("AcDbCircle", "CIRCLE")
+    {
+        _center = center;
+        _radius = radius;
+        Normal = normal;
+    }
+    public Point3d Center => _center;
+    public double Radius => _radius;
     public Vector3d Normal { get; }
 
     public override Extents3d GeometricExtents => new(
@@ -379,7 +372,7 @@ public class SymbolTable : DBObject, IEnumerable
         Records().FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase))?.ObjectId
         ?? throw new ArgumentException($"eKeyNotFound: no record named '{name}'.");
 
-    public bool Has(string name) =>
+    private bool Has(string name) =>
         Records().Any(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
 
     public ObjectId Add(SymbolTableRecord record)
@@ -387,7 +380,7 @@ public class SymbolTable : DBObject, IEnumerable
         if (Db is null) throw new InvalidOperationException("eNotInDatabase: the table is not in a drawing.");
         if (Has(record.Name)) throw new ArgumentException($"eDuplicateRecordName: '{record.Name}' is already in the table.");
         Changing();
-        var id = Db.Add(record, ObjectId);
+        var id = Db.Add(record);
         _records.Add(id);
         return id;
     }
@@ -426,7 +419,7 @@ public class BlockTableRecord : SymbolTableRecord, IEnumerable
     {
         if (Db is null) throw new InvalidOperationException("eNotInDatabase: the block is not in a drawing.");
         Changing();
-        var id = Db.Add(entity, ObjectId);
+        var id = Db.Add(entity);
         _entities.Add(id);
         return id;
     }
@@ -497,7 +490,7 @@ public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
         if (Db is null) throw new InvalidOperationException("eNotInDatabase: the dictionary is not in a drawing.");
         Changing();
         _entries.RemoveAll(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
-        var id = value.Db == Db ? value.ObjectId : Db.Add(value, ObjectId);
+        var id = value.Db == Db ? value.ObjectId : Db.Add(value);
         int at = _entries.FindIndex(e => string.Compare(e.Key, key, StringComparison.OrdinalIgnoreCase) > 0);
         _entries.Insert(at < 0 ? _entries.Count : at, new DBDictionaryEntry(key, id));
         return id;

@@ -78,9 +78,6 @@ public static class Host
         Commands.Clear();
     }
 
-    /// <summary>Raises Application.Idle once.</summary>
-    public static void RaiseIdle() => AcApp.RaiseIdle();
-
     /// <summary>The host loop: runs the strings queued on the drawing in front and raises Idle, until an
     /// Idle leaves no more work queued.</summary>
     public static void RunLoop()
@@ -89,7 +86,7 @@ public static class Host
         {
             var doc = AcApp.DocumentManager.MdiActiveDocument;
             while (doc != null && !doc.IsDisposed && doc.Pending.TryDequeue(out var text)) Execute(doc, text);
-            RaiseIdle();
+            AcApp.RaiseIdle();
             if (AcApp.DocumentManager.MdiActiveDocument is not { Pending.Count: > 0 }) return;
         }
     }

@@ -36,7 +36,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public bool ModelType { get; }
-        public string PlotSettingsName { get => S.Name; set => Set(S with { Name = value }); }
+        public string PlotSettingsName => S.Name;
         public string PlotConfigurationName => S.Device;
         public string CanonicalMediaName => S.Media;
         /// <summary>Paper width and height in millimetres.</summary>
@@ -46,18 +46,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public PlotPaperUnit PlotPaperUnits => S.Units;
         public PlotRotation PlotRotation => S.Rotation;
         public string CurrentStyleSheet => S.StyleSheet;
-        public PlotType PlotType => S.PlotType;
-        public bool UseStandardScale => S.UseStandardScale;
-        public StdScaleType StdScaleType => S.StdScale;
 
         public void CopyFrom(PlotSettings other) => Set(other.S);
-
-        /// <summary>Makes this a named page setup of the drawing.</summary>
-        public void AddToPlotSettingsDictionary(Database db)
-        {
-            var dict = (DBDictionary)db.Find(db.PlotSettingsDictionaryId.H)!;
-            dict.SetAt(PlotSettingsName, this);
-        }
 
         internal void Set(Setup s)
         {
@@ -194,7 +184,7 @@ namespace Autodesk.AutoCAD.PlottingServices
         public ObjectId Layout { get; set; }
         public PlotSettings? OverrideSettings { get; set; }
         /// <summary>The settings the plot uses, set by <see cref="PlotInfoValidator.Validate"/>.</summary>
-        public PlotSettings? ValidatedSettings { get; internal set; }
+        internal PlotSettings? ValidatedSettings { get; set; }
     }
 
     public class PlotInfoValidator

@@ -19,9 +19,7 @@ namespace Autodesk.AutoCAD.Windows
     {
         private readonly List<(string Name, System.Windows.Media.Visual Control)> _palettes = new();
 
-        public PaletteSet(string name, Guid toolId) { Name = name; ToolId = toolId; }
-        public string Name { get; }
-        public Guid ToolId { get; }
+        public PaletteSet(string name, Guid toolId) { }
         public PaletteSetStyles Style { get; set; }
         public System.Drawing.Size MinimumSize { get; set; }
         public System.Drawing.Size Size { get; set; }
