@@ -396,7 +396,7 @@ namespace SelleLix.AutoCADPlugin.Bridge
                 {
                     var corners = new double[4];
                     for (int i = 0; i < 4; i++)
-                        if (!double.TryParse(reg[i]?.ToString(),
+                        if (!double.TryParse((reg[i] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture),
                                 System.Globalization.NumberStyles.Float,
                                 System.Globalization.CultureInfo.InvariantCulture, out corners[i]))
                             captureArgError = "capture_region values must be numbers";

@@ -228,6 +228,12 @@ namespace SelleLix.AutoCADPlugin.Updater
                     return false;
                 }
 
+                // The API key is the backend's alone: a download served from another host
+                // (storage, a CDN) goes without it.
+                if (!Uri.TryCreate(remote.DownloadUrl, UriKind.Absolute, out var downloadUri) ||
+                    Uri.Compare(downloadUri, new Uri(baseUrl), UriComponents.SchemeAndServer, UriFormat.Unescaped,
+                        StringComparison.OrdinalIgnoreCase) != 0)
+                    Http.DefaultRequestHeaders.Remove("X-API-Key");
                 var dllBytes = await Http.GetByteArrayAsync(remote.DownloadUrl);
                 if (dllBytes.Length < 10000)
                 {

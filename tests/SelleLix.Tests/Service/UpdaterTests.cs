@@ -1,3 +1,6 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Text;
 using SelleLix.AutoCADPlugin.Updater;
 using SelleLix.PluginCore;
 using Xunit;
@@ -39,6 +42,27 @@ public sealed class UpdaterTests(ServiceFixture f)
         // A key the service never issued gets no update.
         Assert.False(await AutoUpdater.CheckAndDownloadAsync(new AuthCredentials { BaseUrl = f.Service.Url, ApiKey = "slx_unknown" }));
         Assert.Contains("401", AutoUpdater.GetLastError());
+
+        // A download the service places on another host (storage, a CDN) is fetched without the key.
+        var keys = new ConcurrentDictionary<string, string?>();   // host -> X-API-Key it received
+        using var hosts = new HttpListener { Prefixes = { "http://127.0.0.3:8766/", "http://127.0.0.4:8766/" } };
+        hosts.Start();
+        _ = Task.Run(async () =>
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                var ctx = await hosts.GetContextAsync();
+                keys[ctx.Request.Url!.Host] = ctx.Request.Headers["X-API-Key"];
+                await ctx.Response.OutputStream.WriteAsync(ctx.Request.Url.Host == "127.0.0.3"
+                    ? Encoding.UTF8.GetBytes("{\"version\":\"9.9.7\",\"download_url\":\"http://127.0.0.4:8766/SelleLix.AutoCADPlugin.dll\"}")
+                    : await File.ReadAllBytesAsync(AddinDll));
+                ctx.Response.Close();
+            }
+        });
+        Assert.False(await AutoUpdater.CheckAndDownloadAsync(new AuthCredentials { BaseUrl = "http://127.0.0.3:8766", ApiKey = creds.ApiKey }));
+        Assert.Contains("Rejected update 9.9.7", AutoUpdater.GetLastError());
+        Assert.Equal(creds.ApiKey, keys["127.0.0.3"]);
+        Assert.Null(keys["127.0.0.4"]);
     }
 
     [Fact]
