@@ -63,7 +63,7 @@ namespace SelleLix.AutoCADPlugin
         /// Loads every dependency DLL beside this one up front, skipping this assembly and any
         /// assembly already loaded in the process.
         /// </summary>
-        private static void PreBindDependencies(String dir)
+        private static void PreBindDependencies(string dir)
         {
             if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return;
 

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
-using As = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Autodesk.Windows;
 
 namespace SelleLix.AutoCADPlugin
@@ -16,13 +16,13 @@ namespace SelleLix.AutoCADPlugin
         private const string TabId = "SAI_TAB";
         internal static void Install()
         {
-            As.Idle += OnIdle;
+            AcApp.Idle += OnIdle;
         }
         private static void OnIdle(object? sender, EventArgs e)
         {
             var ribbon = ComponentManager.Ribbon;
             if (ribbon is null) return;
-            As.Idle -= OnIdle;
+            AcApp.Idle -= OnIdle;
             try
             {
                 // Idempotency guard: a reload in the same process must not stack
@@ -86,10 +86,10 @@ namespace SelleLix.AutoCADPlugin
             envCombo.Items.Add(envDev);
             envCombo.Current = AcadEnvironment.Current switch
             {
-                PluginCore.AppEnvironment.Local => (object)envLocal,
-                PluginCore.AppEnvironment.Dev => (object)envDev,
-                PluginCore.AppEnvironment.Staging => (object)envStaging,
-                _ => (object)envProd,
+                PluginCore.AppEnvironment.Local => envLocal,
+                PluginCore.AppEnvironment.Dev => envDev,
+                PluginCore.AppEnvironment.Staging => envStaging,
+                _ => envProd,
             };
             envCombo.CurrentChanged += OnEnvironmentChanged;
             source.Items.Add(envCombo);

@@ -279,8 +279,8 @@ public static class SemanticSafetyAnalyzer
                 return SafetyResult.Deny(display, DenyReason(display, ns, SymbolNames.FullMetadataName(owner)));
             }
 
-            if (member is IMethodSymbol method2)
-                foreach (var parameter in method2.Parameters)
+            if (member is IMethodSymbol methodMember)
+                foreach (var parameter in methodMember.Parameters)
                 {
                     if (parameter.Type is INamedTypeSymbol parameterType
                         && _policy.RefusedParameterTypes.TryGetValue(SymbolNames.FullMetadataName(parameterType), out var reason))

@@ -59,7 +59,7 @@ namespace SelleLix.AutoCADPlugin.Drawing
             var spaces = new List<object>();
             bool spacesTruncated = false;
 
-            foreach (ObjectId id in (SymbolTable)(BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))
+            foreach (ObjectId id in (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))
             {
                 var btr = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
                 if (!btr.IsLayout) continue;
@@ -214,7 +214,7 @@ namespace SelleLix.AutoCADPlugin.Drawing
                 case decimal:
                     return v;
                 case Enum e: return e.ToString();
-                case ObjectId oid: return oid.IsNull ? (object)null : oid.Handle.ToString();
+                case ObjectId oid: return oid.IsNull ? null : oid.Handle.ToString();
                 case Point2d p2: return p2.ToString();
                 case Point3d p3: return p3.ToString();
                 default: return "(" + v.GetType().Name + ")";

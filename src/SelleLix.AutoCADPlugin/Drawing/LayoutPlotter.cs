@@ -108,20 +108,20 @@ namespace SelleLix.AutoCADPlugin.Drawing
                 Directory.CreateDirectory(tempRoot);
                 var stem = Sanitize(resolvedName);
                 // AutoCAD appends the extension itself, so the plot is handed the stem without `.pdf`.
-                var outPath = Path.Combine(tempRoot, stem);
-                var outPathForPlot = outPath + ".pdf";
+                var plotStem = Path.Combine(tempRoot, stem);
+                var pdfPath = plotStem + ".pdf";
 
-                var plotError = PlotToFile(doc, layoutId, outPath, outcome);
+                var plotError = PlotToFile(doc, layoutId, plotStem, outcome);
                 if (plotError != null)
                     return Fail(outcome, plotError);
-                if (!File.Exists(outPathForPlot))
+                if (!File.Exists(pdfPath))
                     return Fail(outcome, "AutoCAD reported no error but produced no file for layout '" + resolvedName + "'.");
 
-                var info = new FileInfo(outPathForPlot);
+                var info = new FileInfo(pdfPath);
                 if (info.Length > MaxPdfBytes)
-                    return Fail(outcome, $"Layout '{resolvedName}' plotted to {info.Length / 1e6:F1} MB, over the {MaxPdfBytes / 1_000_000} MB the add-in can hand to the web app. Tell the user to " + "plot this sheet manually and upload it.");
+                    return Fail(outcome, $"Layout '{resolvedName}' plotted to {info.Length / 1e6:F1} MB, over the {MaxPdfBytes / 1_000_000} MB the add-in can hand to the web app. Tell the user to plot this sheet manually and upload it.");
 
-                var bytes = File.ReadAllBytes(outPathForPlot);
+                var bytes = File.ReadAllBytes(pdfPath);
                 outcome.Bytes = bytes.Length;
                 outcome.FileName = stem + ".pdf";
                 outcome.Base64 = Convert.ToBase64String(bytes);

@@ -112,7 +112,7 @@ internal static class PageSetupService
         layout.Initialize();
 
         var j = Describe(layout);
-        j["handle"] = ((DBObject)layout).Handle.ToString();
+        j["handle"] = layout.Handle.ToString();
         return j.ToString(Formatting.None);
     }
 
@@ -302,13 +302,13 @@ internal static class PageSetupService
     private static IEnumerable<PlotSettings> NamedPageSetups(Transaction tx, Database db)
     {
         var dict = (DBDictionary)tx.GetObject(db.PlotSettingsDictionaryId, OpenMode.ForRead);
-        var out_ = new List<PlotSettings>();
+        var setups = new List<PlotSettings>();
         foreach (DBDictionaryEntry e in dict)
         {
             var ps = (PlotSettings)tx.GetObject(e.Value, OpenMode.ForRead);
-            if (!ps.ModelType) out_.Add(ps);   // skip the model-space setups
+            if (!ps.ModelType) setups.Add(ps);   // skip the model-space setups
         }
-        return out_.OrderBy(p => p.PlotSettingsName, StringComparer.Ordinal);
+        return setups.OrderBy(p => p.PlotSettingsName, StringComparer.Ordinal);
     }
 
     private static List<string> Sorted(IEnumerable names) =>

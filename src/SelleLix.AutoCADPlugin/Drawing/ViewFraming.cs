@@ -104,7 +104,7 @@ namespace SelleLix.AutoCADPlugin.Drawing
                     PluginLog.Debug("ViewFraming", $"no extents for {id.Handle}: {ex.Message}");
                     continue;
                 }
-                if (union == null) union = new Extents3d?(e3);
+                if (union == null) union = e3;
                 else { var merged = union.Value; merged.AddExtents(e3); union = merged; }
             }
             if (union == null) throw new ArgumentException("none of those handles has drawable extents");

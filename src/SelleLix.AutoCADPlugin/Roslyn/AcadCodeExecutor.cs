@@ -15,8 +15,6 @@ using SelleLix.AutoCADPlugin.Drawing;
 using SelleLix.PluginCore.Roslyn;
 using SelleLix.PluginCore.Wpf;
 
-using RefOk = Microsoft.CodeAnalysis.MetadataReference;
-
 namespace SelleLix.AutoCADPlugin.Roslyn
 {
     /// <summary>
@@ -68,7 +66,7 @@ namespace SelleLix.AutoCADPlugin.Roslyn
             return civil.Count == 0
                 ? options
                 : options
-                    .AddReferences(civil.Select(a => (RefOk)MetadataReference.CreateFromFile(a.Location)))
+                    .AddReferences(civil.Select(a => MetadataReference.CreateFromFile(a.Location)))
                     .AddImports(AcadSafetyRules.CivilImports);
         }
 
@@ -357,10 +355,8 @@ namespace SelleLix.AutoCADPlugin.Roslyn
                 "every snippet will fail the same way for the rest of this AutoCAD session. " +
                 $"Cause: {root.GetType().Name}: {root.Message} " +
                 $"Loaded Roslyn: {ExecutorDiagnostics.SummarizeLoadedRoslyn()}. Isolation: {isolation}. " +
-                "Diagnostic report " + report + " was sent to SelleLix" +
-                ". Restarting AutoCAD is the only local remedy; if it recurs, another add-in's Roslyn build " +
-                "conflicts with this one and needs a " +
-                "plugin fix.");
+                "Diagnostic report " + report + " was sent to SelleLix. Restarting AutoCAD is the only local remedy; " +
+                "if it recurs, another add-in's Roslyn build conflicts with this one and needs a plugin fix.");
         }
 
         /// <summary>Turn compile diagnostics into an actionable error result, or null if there are no errors.</summary>

@@ -145,12 +145,12 @@ namespace SelleLix.AutoCADPlugin.Updater
                     {
                         var attr = reader.GetCustomAttribute(handle);
                         var valueBytes = reader.GetBlobBytes(attr.Value);
-                        var attempt = Encoding.UTF8.GetString(valueBytes);
+                        var valueText = Encoding.UTF8.GetString(valueBytes);
                         const string marker = ".NETCoreApp,Version=v";
-                        int idx = attempt.IndexOf(marker, StringComparison.Ordinal);
+                        int idx = valueText.IndexOf(marker, StringComparison.Ordinal);
                         if (idx >= 0)
                         {
-                            targetFramework = attempt.Substring(idx);
+                            targetFramework = valueText.Substring(idx);
                             break;
                         }
                     }
