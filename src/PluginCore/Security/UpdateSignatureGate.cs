@@ -96,7 +96,8 @@ public static class UpdateSignatureGate
 
     private static string SignerThumbprint(string path)
     {
-        using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+        using var signed = X509Certificate.CreateFromSignedFile(path);
+        using var cert = new X509Certificate2(signed);
         return cert.Thumbprint;
     }
 

@@ -100,6 +100,7 @@ namespace SelleLix.AutoCADPlugin.Drawing
         {
             var rows = new Dictionary<string, ClassRow>(StringComparer.Ordinal);
             int entities = 0;
+            bool classesSkipped = false;
             foreach (ObjectId id in btr)
             {
                 entities++;
@@ -115,7 +116,7 @@ namespace SelleLix.AutoCADPlugin.Drawing
                 ClassRow row;
                 if (!rows.TryGetValue(cn, out row))
                 {
-                    if (rows.Count >= maxRows) continue; // bound the payload, keep counting below only for known rows
+                    if (rows.Count >= maxRows) { classesSkipped = true; continue; } // bound the payload, keep counting below only for known rows
                     row = new ClassRow { ClassName = cn, DxfName = dxf, AppName = app };
                     rows[cn] = row;
                 }
@@ -150,7 +151,7 @@ namespace SelleLix.AutoCADPlugin.Drawing
                 })
                 .ToList();
 
-            return new { space = spaceName, entities, truncated = rows.Count >= maxRows, classes = list };
+            return new { space = spaceName, entities, truncated = classesSkipped, classes = list };
         }
 
         // ---- describe -----------------------------------------------------
@@ -163,11 +164,12 @@ namespace SelleLix.AutoCADPlugin.Drawing
             var type = o.GetType();
             var props = new Dictionary<string, object>(StringComparer.Ordinal);
             int n = 0;
+            bool propertiesSkipped = false;
 
             foreach (PropertyInfo pi in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
-                if (n >= maxProperties) break;
                 if (!pi.CanRead || pi.GetIndexParameters().Length > 0) continue;
+                if (n >= maxProperties) { propertiesSkipped = true; break; }
                 n++;
                 try { props[pi.Name] = Render(pi.GetValue(o)); }
                 catch (TargetInvocationException tie) { props[pi.Name] = "(threw " + (tie.InnerException?.GetType().Name ?? "Exception") + ")"; }
@@ -188,7 +190,7 @@ namespace SelleLix.AutoCADPlugin.Drawing
                 originalClassName = origClass,
                 originalDxfName = origDxf,
                 applicationDescription = appDesc,
-                propertiesTruncated = n >= maxProperties,
+                propertiesTruncated = propertiesSkipped,
                 properties = props
             };
             return JsonConvert.SerializeObject(payload);
